@@ -1,0 +1,21 @@
+using System.Net;
+
+namespace DORTEVO.Core.Mirrors
+{
+    /// <summary>
+    /// Callers own and dispose clients from CreateFreshClient; the client from GetActiveClient
+    /// stays with the router.
+    /// </summary>
+    public interface IMirrorRouter
+    {
+        IReadOnlyList<System.Net.IPAddress> ActiveAddresses();
+        System.Net.Http.HttpClient CreateFreshClient();
+        System.Net.Http.HttpClient GetActiveClient();
+        void ResetConnections();
+        Task ReevaluateAsync(CancellationToken ct = default);
+        void SetMirrors(IReadOnlyList<Mirror> mirrors);
+        event EventHandler<ActiveEndpoint> Changed;
+        ActiveEndpoint Current { get; }
+        bool UseKnownAddresses { get; set; }
+    }
+}
