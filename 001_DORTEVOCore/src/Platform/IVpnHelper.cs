@@ -38,8 +38,8 @@ public interface IVpnHelper : IAsyncDisposable
     Task<TunnelStatus> DisconnectAsync(CancellationToken ct = default);
     Task<TunnelStatus> StatusAsync(CancellationToken ct = default);
 
-    /// <summary>(stage, data) async messages from the tunnel.</summary>
-    event EventHandler<(string Stage, string Data)>? TunnelEvent;
+    /// <summary>(event, message) async messages from the tunnel.</summary>
+    event EventHandler<(string Event, string Message)>? TunnelEvent;
 
     /// <summary>
     /// IsInstalled reports presence only. CheckReadyAsync and BypassAsync below complete at once by

@@ -373,10 +373,10 @@ public sealed partial class ConnectionService : ObservableObject
         var servers = target switch
         {
             ConnectTarget.InCity city =>
-                await _sdk.ServersAsync(city.CityId, protocols, take: 100, ct: ct),
+                await _sdk.ServersAsync(city.CityId, protocols, limit: 100, ct: ct),
             ConnectTarget.InCountry country =>
                 await CountryServersAsync(country.CountryId, protocols, unusable, ct),
-            _ => await _sdk.AllServersAsync(protocols, take: 100, ct: ct)
+            _ => await _sdk.AllServersAsync(protocols, limit: 100, offset: 0, ct: ct)
         };
         // NoUsableServerException is never retried, so running out of servers ends the attempts at
         // once.
@@ -395,7 +395,7 @@ public sealed partial class ConnectionService : ObservableObject
         // above.
         foreach (var city in await _sdk.CitiesAsync(countryId, protocols, ct))
         {
-            var servers = await _sdk.ServersAsync(city.Id, protocols, take: 100, ct: ct);
+            var servers = await _sdk.ServersAsync(city.Id, protocols, limit: 100, ct: ct);
             if (PickServer(servers, unusable) != null) return servers;
         }
         return [];

@@ -85,6 +85,22 @@ public sealed partial class DeviceService
         }
     }
 
+    /// <summary>The stored device, or a new registration saved for the next start. Either way it
+    /// becomes <see cref="Current"/> and its token goes out on every request.</summary>
+    private async Task<Device> EnsureDeviceAsync(CancellationToken ct)
+    {
+        var device = await _deviceFile.LoadAsync(ct);
+        if (device is null || string.IsNullOrEmpty(device.Token))
+        {
+            device = await _sdk.RegisterDeviceAsync(_platform.Name, ct);
+            await _deviceFile.SaveAsync(device, ct);
+            _log.LogInformation("device: registered {Id}", device.Id);
+        }
+        Current = device;
+        _http.DeviceToken = device.Token;
+        return device;
+    }
+
     /// <summary>Reach the api through working mirrors: the stored list is applied and
     /// measured first, then the newest list is re-fetched on every launch, in the
     /// background — the choice must not wait on the network.</summary>

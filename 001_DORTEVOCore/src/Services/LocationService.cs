@@ -58,7 +58,7 @@ public sealed class LocationService
     /// For example, if Filter() returns "abc", a free account keys as "abc" and a Plus account as
     /// "abc+".
     /// </summary>
-    private string Key => _settings.ConnectProtocols.Filter() + (_plus.IsPlus ? "+" : "");
+    private string Key => Protocols.Filter(_settings.ConnectProtocols) + (_plus.IsPlus ? "+" : "");
 
     /// <summary>
     /// Countries and the full catalog are keyed by Key alone. Cities and servers are keyed by Key +
@@ -85,8 +85,8 @@ public sealed class LocationService
             return cached;
         }
         await DeviceReadyAsync(ct);
-        // Free accounts ask for the free servers only; Plus users see everything.
-        var fresh = await _sdk.CountriesAsync(_settings.ConnectProtocols, free: !_plus.IsPlus, ct);
+        // A plan that isn't Plus asks for the locked countries too, so they can be offered.
+        var fresh = await _sdk.CountriesAsync(_settings.ConnectProtocols, withLocked: !_plus.IsPlus, ct);
         _countries[key] = fresh;
         return fresh;
     }
@@ -207,9 +207,9 @@ public sealed class LocationService
         try
         {
             await DeviceReadyAsync(CancellationToken.None);
-            // This call always uses every protocol and the free list, whatever the settings or
-            // Plus status, and its result is not cached.
-            var countries = await _sdk.CountriesAsync(Protocols.All, free: true);
+            // This call always uses every protocol and lists the locked countries too, whatever
+            // the settings or Plus status, and its result is not cached.
+            var countries = await _sdk.CountriesAsync(Protocols.All, withLocked: true);
             return countries.FirstOrDefault(c => c.Id == countryId)?.ServersAvailable;
         }
         catch (Exception ex)

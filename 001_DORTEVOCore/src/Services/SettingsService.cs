@@ -17,6 +17,11 @@ public sealed partial class SettingsService(JsonFile<SettingsData> file) : Obser
 
     [ObservableProperty] private SettingsData _data = new();
 
+    /// <summary>The protocols a connection may use: the chosen ones, narrowed to the obfuscated
+    /// ones while Advanced Obfuscation is on.</summary>
+    public IReadOnlyList<Protocol> ConnectProtocols =>
+        Data.AdvancedObfuscation ? Data.Protocols.Where(Obfuscated.Contains).ToList() : Data.Protocols;
+
     /// <summary>Edits attempted before load finished, replayed over what was read.</summary>
     private readonly List<Func<SettingsData, SettingsData>> _beforeLoad = [];
     private bool _loaded;
@@ -37,7 +42,7 @@ public sealed partial class SettingsService(JsonFile<SettingsData> file) : Obser
                 // A shared file, or a value from a later build, can carry a provider this
                 // one doesn't know. Take the default rather than running with one that
                 // matches no server list.
-                Dns = Enum.IsDefined(loaded.Dns) ? loaded.Dns : DnsProvider.Automatic,
+                Dns = Enum.IsDefined(loaded.Dns) ? loaded.Dns : DnsProvider.Quad9,
             };
             // Replay in arrival order on top of the repaired file, so a choice made while loading
             // wins over the stored value instead of being overwritten by it.
@@ -68,7 +73,7 @@ public sealed partial class SettingsService(JsonFile<SettingsData> file) : Obser
     }
 
     /// <summary>
-    /// Automatic, and any value not matched above, uses the last pair.
+    /// Quad9, and any value not matched above, uses the last pair.
     /// </summary>
     public IReadOnlyList<string> DnsServers => Data.Dns switch
     {

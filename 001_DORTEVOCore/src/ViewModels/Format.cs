@@ -74,7 +74,7 @@ namespace DORTEVO.Core.ViewModels
         public static string Servers(int n) => n == 1 ? "1 server" : $"{n:N0} servers";
 
         // What "how full is this server" looks like in words.
-        public static (string Description, int Band) Load(double load)
+        public static (string Label, int Level) Load(double load)
         {
             // Each upper bound is exclusive. 0.5 is Busy, and 0.8 or more, including values past
             // 1, is Almost full.

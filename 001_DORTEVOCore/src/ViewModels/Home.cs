@@ -180,7 +180,7 @@ public sealed partial class HomeViewModel : ObservableObject
     public ConnectionPhase Phase => _connection.Phase;
     public bool IsProtected => Phase == ConnectionPhase.Connected;
     public bool IsConnecting => Phase is ConnectionPhase.Connecting or ConnectionPhase.Reconnecting;
-    public bool IsOff => Phase is ConnectionPhase.Disconnected or ConnectionPhase.Cancelled;
+    public bool IsOff => Phase == ConnectionPhase.Disconnected;
     public bool IsFailed => Phase == ConnectionPhase.Failed;
     public bool IsOffline => Phase == ConnectionPhase.Offline;
     public bool IsPlus => _plus.IsPlus;
@@ -241,7 +241,7 @@ public sealed partial class HomeViewModel : ObservableObject
             // is never null.
             var location = _connection.Target
                         ?? _settings.Data.Recent.FirstOrDefault()
-                        ?? new RecentLocation("Fastest location");
+                        ?? new RecentLocation("Fastest location", null, null, null, null);
 
             // Only the protocols you chose. A tunnel that's up or coming up keeps the
             // server and protocol it's using.
@@ -351,7 +351,7 @@ public sealed partial class HomeViewModel : ObservableObject
     [RelayCommand]
     private async Task ToggleAsync()
     {
-        // Failed, Offline, Disconnected and Cancelled all start a new connection to the current
+        // Failed, Offline and Disconnected all start a new connection to the current
         // Location.
         if (IsProtected)
         {
@@ -403,11 +403,11 @@ public sealed partial class HomeViewModel : ObservableObject
         for (var i = 0; i < Steps.Length; i++)
         {
             // Step is 1-based. At step 2 the first row is Done, the second Active and the third
-            // Waiting. Outside Connecting and Reconnecting every row is Waiting, whatever Step
+            // Pending. Outside Connecting and Reconnecting every row is Pending, whatever Step
             // holds.
             Steps[i].State = phase is ConnectionPhase.Connecting or ConnectionPhase.Reconnecting
-                ? i + 1 < step ? StepState.Done : i + 1 == step ? StepState.Active : StepState.Waiting
-                : StepState.Waiting;
+                ? i + 1 < step ? StepState.Done : i + 1 == step ? StepState.Active : StepState.Pending
+                : StepState.Pending;
         }
 
         // The entry's city and protocol replace the placeholder once step 3 is reached, or at any

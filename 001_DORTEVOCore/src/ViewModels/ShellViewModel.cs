@@ -36,7 +36,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // Any phase other than Disconnected drops the pending resume, so a retry or a late
             // resume never takes over a tunnel that is already being handled.
-            if (e.PropertyName == nameof(ConnectionService.Phase) && connection.Phase != VpnPhase.Disconnected)
+            if (e.PropertyName == nameof(ConnectionService.Phase) && connection.Phase != ConnectionPhase.Disconnected)
             {
                 _resume = null;
             }
@@ -105,7 +105,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Inside the picker, Back first steps up a level and only returns home from the country
         // list.
-        if (Page == Page.Locations && Locations.Level != PickerLevel.Countries)
+        if (Page == Page.Locations && Locations.Level != LocationLevel.Countries)
         {
             Locations.BackCommand.Execute(null);
         }
@@ -181,7 +181,7 @@ public sealed partial class ShellViewModel : ObservableObject
             _log.LogInformation("start: taking over the connection to {Location}", resume.Entry.Label);
             _ = _connection.ResumeAsync(resume.Entry, resume.Exit);
         }
-        else if (_connectOnLaunch && _settings.Data.ConnectOnLaunch && _connection.Phase == VpnPhase.Disconnected && !ShowWelcome)
+        else if (_connectOnLaunch && _settings.Data.ConnectOnLaunch && _connection.Phase == ConnectionPhase.Disconnected && !ShowWelcome)
         {
             _ = _connection.ConnectAsync(Home.Location);
         }
@@ -275,9 +275,9 @@ public sealed partial class ShellViewModel : ObservableObject
             Confirm(new ConfirmRequest(
                 $"Switch to {location.Label}?",
                 $"DORTEVO disconnects from {current} and connects to {location.Label}. Traffic pauses for a few seconds.",
-                PrimaryTitle: "Switch",
+                Primary: "Switch", Danger: false,
                 OnPrimary: () => _connection.ConnectAsync(location),
-                SecondaryTitle: "Cancel"));
+                Secondary: "Cancel"));
             return Task.CompletedTask;
         }
         return _connection.ConnectAsync(location);
@@ -319,7 +319,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public void ClosePlus()
     {
         // Closing while a checkout is sent or processing dismisses it.
-        if (_plus.Checkout is CheckoutState.Sent or CheckoutState.Processing)
+        if (_plus.Checkout is CheckoutState.WaitingForBrowser or CheckoutState.Confirming)
         {
             _plus.Dismiss();
         }

@@ -69,10 +69,10 @@ public sealed class TrayService : IDisposable
         var status = c.Phase switch
         {
             ConnectionPhase.Connected => $"Protected · {c.Entry?.Place}",
-            ConnectionPhase.Connecting or ConnectionPhase.Disconnecting => "Connecting…",
+            ConnectionPhase.Connecting or ConnectionPhase.Reconnecting => "Connecting…",
             _ => "Not protected",
         };
-        // A busy connection, whether connecting or disconnecting, also shows Disconnect rather
+        // A busy connection, whether connecting or reconnecting, also shows Disconnect rather
         // than Connect.
         var toggle = c.IsConnected || c.IsBusy ? "Disconnect" : "Connect";
 
