@@ -65,8 +65,8 @@ public partial class App : Avalonia.Application
 
             // Both callbacks post to the UI thread, since they touch the window and the shell.
             SingleInstance.Watch(
-                onShow: () => Dispatcher.UIThread.Post(ShowWindow),
-                onUri: uri => Dispatcher.UIThread.Post(() => HandleLinkAsync(uri)));
+                onShowRequested: () => Dispatcher.UIThread.Post(ShowWindow),
+                onDeepLinkReceived: uri => Dispatcher.UIThread.Post(() => HandleLinkAsync(uri)));
 
             _services = ConfigureServices();
             UrlSchemeRegistrar.RegisterCurrentUser(msg =>
@@ -136,10 +136,10 @@ public partial class App : Avalonia.Application
                     $"snap refresh: reconnecting to {location.Label}" +
                     (restart!.Exit is { } exit ? $", exit {exit.Label}" : ""));
             }
-            // The login screen is skipped after any refresh restart, even one that does not
+            // Connect on launch is skipped after any refresh restart, even one that does not
             // reconnect.
-            await shell.InitializeAsync(showLogin: restart is null,
-                location: location, exit: location is null ? null : restart!.Exit);
+            await shell.InitializeAsync(connectOnLaunch: restart is null,
+                resume: location, resumeExit: location is null ? null : restart!.Exit);
             ApplyTheme(settings.Data.Theme);
             // A link that is not an absolute URI is ignored.
             if (link is not null && Uri.TryCreate(link, UriKind.Absolute, out var uri))

@@ -183,6 +183,7 @@ public sealed partial class HomeViewModel : ObservableObject
     public bool IsOff => Phase == ConnectionPhase.Disconnected;
     public bool IsFailed => Phase == ConnectionPhase.Failed;
     public bool IsOffline => Phase == ConnectionPhase.Offline;
+    public bool CanConnect => IsOff || IsFailed || IsOffline;
     public bool IsPlus => _plus.IsPlus;
     public bool IsMultihop => _connection.IsMultihop;
 

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 
 namespace DORTEVO.App.Views;
@@ -15,4 +16,15 @@ public partial class ConnectionView : UserControl
 
     private void OnQuit(object? sender, RoutedEventArgs e)
         => (TopLevel.GetTopLevel(this) as MainWindow)?.Quit();
+}
+
+public sealed class ConnectTextConverter : FuncValueConverter<bool, string>
+{
+    /// <summary>
+    /// Bound to IsFailed, so after a failure the button offers a reconnect.
+    /// </summary>
+    public ConnectTextConverter()
+        : base(hasError => hasError ? "Connect / Reconnect" : "Connect")
+    {
+    }
 }

@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         var plusOpen = !confirmOpen && !signInOpen && _shell.IsPlusOpen;
         var shellOpen = !confirmOpen && !signInOpen && !plusOpen;
         var accountOpen = shellOpen && _shell.Page == Page.Account;
-        var preferencesOpen = shellOpen && _shell.Page == Page.Preferences;
+        var preferencesOpen = shellOpen && _shell.Page == Page.Settings;
         var aboutOpen = shellOpen && !accountOpen && !preferencesOpen && _aboutOpen;
 
         ConfirmDialog.IsVisible = confirmOpen;
@@ -105,12 +105,12 @@ public partial class MainWindow : Window
     {
         // Before the first layout the width is 0, so that case counts as wide.
         var narrow = Bounds.Width > 0 && Bounds.Width < NarrowWidth;
-        var onSidebar = _shell!.Page == Page.Connection;
+        var onSidebar = _shell!.Page == Page.Locations;
         Split.ColumnDefinitions[0].Width = narrow ? new GridLength(1, GridUnitType.Star) : new GridLength(340);
         Split.ColumnDefinitions[1].Width = narrow ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
         SidebarPane.IsVisible = !narrow || onSidebar;
         ContentPane.IsVisible = !narrow || !onSidebar;
-        // On a narrow window with a page other than Connection, the columns swap. At a width of
+        // On a narrow window with a page other than Locations, the columns swap. At a width of
         // 600 on Account, column 0 becomes 0 and column 1 fills the window.
         if (narrow && !onSidebar)
         {
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
     {
         // A Page dialog outranks About, so while one is shown, closing returns home. If About is
         // still flagged, it then appears.
-        if (_aboutOpen && _shell!.Page is not (Page.Account or Page.Preferences)) _aboutOpen = false;
+        if (_aboutOpen && _shell!.Page is not (Page.Account or Page.Settings)) _aboutOpen = false;
         else _shell!.ShowHome();
         UpdateDialogs();
     }
