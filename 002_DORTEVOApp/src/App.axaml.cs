@@ -379,7 +379,7 @@ public partial class App : Avalonia.Application
         SingleInstance.Release();
     }
 
-    private ServiceProvider ConfigureServices()
+    internal static ServiceProvider ConfigureServices()
     {
         var platform = new LinuxPlatform();
         var dataDir = platform.DataDirectory;
