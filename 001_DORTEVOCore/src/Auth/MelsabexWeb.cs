@@ -24,7 +24,7 @@ public static class MelsabexWeb
         // Challenge and state are base64url, which needs no escaping, so they are appended raw.
         // Redirect_uri and method are escaped.
         var sb = new StringBuilder()
-            .Append("client_id=").Append("YOUR_CLIENT_ID")
+            .Append("client_id=").Append(Api.AccountApi.ClientId)
             .Append("&redirect_uri=").Append(Uri.EscapeDataString(RedirectUri))
             .Append("&response_type=code")
             .Append("&code_challenge=").Append(pkce.Challenge)
