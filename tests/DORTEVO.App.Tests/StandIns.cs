@@ -86,7 +86,7 @@ public sealed class StandIns : IDisposable
         _api.WaitForExit();
         // The tunnel service outlives the program, as the real one does; this test's copy goes.
         var socket = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")!, "dortevo", "dortevo.sock");
-        using var pkill = Process.Start("pkill", ["-TERM", "-f", "--user-socket " + socket]);
+        using var pkill = Process.Start("pkill", ["-TERM", "-f", "--", "--user-socket " + socket]);
         pkill.WaitForExit();
         Http.Dispose();
     }
