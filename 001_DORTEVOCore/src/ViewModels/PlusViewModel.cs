@@ -163,12 +163,15 @@ namespace DORTEVO.Core.ViewModels
                 .ThenByDescending(p => p.Months)
                 .FirstOrDefault();
 
+            var chosen = Selected?.Price.Id;
             Options.Clear();
             // A plan that is the only one never gets the badge.
             foreach (var price in prices) Options.Add(new PriceOption(price, price == best && prices.Count > 1));
 
-            // Default to the best value, which is what most people pick.
-            var preselected = Options.FirstOrDefault(o => o.IsBestValue) ?? Options.FirstOrDefault();
+            // A reload keeps the price chosen when it is still offered; otherwise default to the
+            // best value, which is what most people pick.
+            var preselected = Options.FirstOrDefault(o => o.Price.Id == chosen)
+                ?? Options.FirstOrDefault(o => o.IsBestValue) ?? Options.FirstOrDefault();
             if (preselected != null) preselected.IsSelected = true;
         }
 
