@@ -99,11 +99,12 @@ public sealed class VpnHelper : IVpnHelper, IAsyncDisposable
             : new TunnelStatus(TunnelState.Disconnected, [], null);
 
     /// <summary>
-    /// This only reaches the helper if a connection exists or the system socket is present, so a
-    /// status poll never prompts.
+    /// This only reaches the helper if a connection exists, the system socket is present or the
+    /// user socket of a helper started earlier answers, so a status poll never prompts.
     /// </summary>
     public async Task<TunnelStatus> StatusAsync(CancellationToken ct = default) =>
-        _socket is { Connected: true } || File.Exists(AppPaths.SystemSocketPath)
+        _socket is { Connected: true } || File.Exists(AppPaths.SystemSocketPath) ||
+        (File.Exists(AppPaths.UserSocketPath) && await TryConnectAsync(AppPaths.UserSocketPath, TimeSpan.FromSeconds(3), ct))
             ? await CallAsync("status", null, ct)
             : new TunnelStatus(TunnelState.Disconnected, [], null);
 
