@@ -271,6 +271,7 @@ public sealed partial class ConnectionService : ObservableObject
             await _helper.CheckReadyAsync(cts.Token);
 
             var target = await TargetAsync(location.Target, _unusable, cts.Token);
+            Step = 2;
             creds = await CredentialsAsync(target, _settings.ConnectProtocols, cts.Token);
 
             Step = 3;
