@@ -388,7 +388,7 @@ public partial class Sidebar : UserControl
 
         var filterEmpty = new StackPanel { Margin = new Thickness(18, 40, 18, 40), Spacing = 8 };
         filterEmpty.Bind(IsVisibleProperty, WhenTruthy("FilterEmptyTitle"));
-        var filterEmptyTitle = new TextBlock { Classes = { "title2" }, TextAlignment = TextAlignment.Center };
+        var filterEmptyTitle = new TextBlock { Classes = { "title2" }, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
         filterEmptyTitle.Bind(TextBlock.TextProperty, new Binding("FilterEmptyTitle"));
         filterEmpty.Children.Add(filterEmptyTitle);
         var filterEmptyDetail = new TextBlock { Classes = { "caption" }, TextAlignment = TextAlignment.Center };
@@ -622,6 +622,10 @@ public partial class Sidebar : UserControl
     {
         var check = new CheckBox();
         check.Bind(ToggleButton.IsCheckedProperty, new Binding("IsEnabled"));
+        // The last protocol on is re-lit while the binding writes it off, which the box doesn't
+        // hear; it reads the option back once the write is done.
+        check.IsCheckedChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+            check.IsChecked = (check.DataContext as ProtocolOption)?.IsEnabled ?? check.IsChecked);
         check.Margin = new Thickness(4, 0, 4, 0);
 
         var panel = new StackPanel();
