@@ -188,8 +188,9 @@ sdk.MapGet("/city/{id}/servers", (string id, HttpContext c) =>
     : Ok(Speaking(c).Where(s => s.CityId == id).OrderBy(s => s.Load).ThenBy(s => s.Id)
         .Take(Int(c, "limit", 100)).Select(s => Related(s, c)).ToList()));
 
+// Like /country without locked=true, the whole list leaves out what the device may not use.
 sdk.MapGet("/servers", (HttpContext c) =>
-    Ok(Speaking(c).OrderBy(s => s.Load).ThenBy(s => s.Id)
+    Ok(Speaking(c).Where(s => !Locked(CountryOf(s.CountryId), Me(c))).OrderBy(s => s.Load).ThenBy(s => s.Id)
         .Skip(Int(c, "offset", 0)).Take(Int(c, "limit", 100)).Select(s => Related(s, c)).ToList()));
 
 sdk.MapGet("/server/{id}", (string id, HttpContext c) =>

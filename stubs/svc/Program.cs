@@ -124,7 +124,8 @@ object Handle(string line)
                 default:
                     throw new Fail(1, $"unknown method {method}");
             }
-            Console.Error.WriteLine($"dortevo-svc: {method}: {hops.Count} hop(s), {bypassed.Count} bypassed");
+            var added = method is "connect" or "add_hop" ? $" (last {hops[^1].ServerId} over {hops[^1].Protocol}, dns {p?["dns"]?.ToJsonString()})" : "";
+            Console.Error.WriteLine($"dortevo-svc: {method}: {hops.Count} hop(s){added}, {bypassed.Count} bypassed");
             return new
             {
                 id,
