@@ -18,9 +18,12 @@ public static class UrlSchemeRegistrar
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share")
                 : data, "applications");
             Directory.CreateDirectory(dir);
+            // Quoted only when the path needs it: xdg-open without a desktop session takes the
+            // first word of Exec literally, quotes and all.
+            var exec = Environment.ProcessPath!.Contains(' ') ? $"\"{Environment.ProcessPath}\"" : Environment.ProcessPath;
             File.WriteAllText(Path.Combine(dir, DesktopFileName),
                 "[Desktop Entry]\nType=Application\nName=DORTEVO\nNoDisplay=true\n" +
-                $"Exec=\"{Environment.ProcessPath}\" %u\nMimeType=x-scheme-handler/dortevo;\n");
+                $"Exec={exec} %u\nMimeType=x-scheme-handler/dortevo;\n");
 
             var psi = new ProcessStartInfo("xdg-mime") { UseShellExecute = false };
             foreach (var arg in new[] { "default", DesktopFileName, "x-scheme-handler/dortevo" }) psi.ArgumentList.Add(arg);

@@ -83,12 +83,17 @@ public static class SingleInstance
 
     private static (DateTime At, string Link)? _lastHandoff;
 
+    // Created and Changed fire on pool threads, often together; one of them takes the link.
+    private static readonly object _consume = new();
+
     private static void StartWatchLoop(Action onShowRequested, Action<Uri>? onDeepLinkReceived)
     {
         Directory.CreateDirectory(Platform.AppPaths.RuntimeDir);
         _watchCts = new System.Threading.CancellationTokenSource();
+        // Only the sentinel: the tunnel service's socket lives in the same folder.
         _watcher = new FileSystemWatcher(Platform.AppPaths.RuntimeDir)
         {
+            Filter = Path.GetFileName(ShowSentinelPath),
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
             EnableRaisingEvents = true,
         };
@@ -111,7 +116,7 @@ public static class SingleInstance
 
     private static void OnSentinel(Action onShowRequested, Action<Uri>? onDeepLinkReceived)
     {
-        TryConsumeDeepLink(onDeepLinkReceived);
+        lock (_consume) TryConsumeDeepLink(onDeepLinkReceived);
         // The show callback runs on every event, with or without a link, on the watcher's thread
         // rather than the UI thread.
         try { onShowRequested(); } catch { }
@@ -126,8 +131,9 @@ public static class SingleInstance
         {
             var written = File.GetLastWriteTimeUtc(handoff);
             var link = File.ReadAllText(handoff).Trim();
-            // Inside the snap an empty handoff file is left in place rather than deleted.
-            if (Platform.AppPaths.InSnap && link.Length == 0) return;
+            // An empty handoff file is left in place rather than deleted: its writer has created it
+            // but not yet written the link, and the next Changed event takes it.
+            if (link.Length == 0) return;
             File.Delete(handoff);
             if (string.IsNullOrEmpty(link)) return;
             if (Platform.AppPaths.InSnap)

@@ -31,6 +31,20 @@ public sealed class UpdatePrompt
         // Only one prompt shows at a time. Offers that arrive while one is open, or before Owner
         // is set, are dropped.
         if (_showing || Owner is null) return;
+        // A window hidden in the tray can't own a dialog, so the offer waits until it shows.
+        if (!Owner.IsVisible)
+        {
+            var hidden = Owner;
+            EventHandler<Avalonia.AvaloniaPropertyChangedEventArgs>? shown = null;
+            shown = (_, e) =>
+            {
+                if (e.Property != Avalonia.Visual.IsVisibleProperty || !hidden.IsVisible) return;
+                hidden.PropertyChanged -= shown;
+                Dispatcher.UIThread.Post(() => _ = TryShowAsync(info));
+            };
+            hidden.PropertyChanged += shown;
+            return;
+        }
         _showing = true;
         try { await ShowAsync(info); }
         finally { _showing = false; }
@@ -61,11 +75,12 @@ public sealed class UpdatePrompt
 
         try
         {
-            // A new copy is started by command name before quitting. If the spawn fails, the app
-            // still quits.
+            // A new copy of this program is started before quitting, after the lock is given up,
+            // or it would only raise this copy and exit. If the spawn fails, the app still quits.
+            SingleInstance.Release();
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = "dortevo",
+                FileName = Environment.ProcessPath ?? "dortevo",
                 UseShellExecute = false,
             });
         }

@@ -172,7 +172,7 @@ public partial class Sidebar : UserControl
         ToolTip.SetTip(SearchToggle, "Search (Ctrl+F)");
         SearchToggle.IsCheckedChanged += OnSearchToggled;
         // Search can only be opened from the country list. Back covers the Country and City views
-        // instead, so only one of the two shows at a time.
+        // instead, and on a narrow window the country list too, where it returns to the connection.
         SearchToggle.Bind(IsVisibleProperty, ViewIs("Locations.Level", "Countries"));
         navigation.Children.Add(SearchToggle);
 
@@ -184,9 +184,22 @@ public partial class Sidebar : UserControl
         };
         names.Register("BackButton", BackButton);
         BackButton.Bind(Button.CommandProperty, new Binding("Locations.BackCommand"));
+        // Click is raised before the command runs, so only the country list goes home here.
+        BackButton.Click += (_, _) =>
+        {
+            if (DataContext is ShellViewModel { Locations.Level: LocationLevel.Countries } vm) vm.ShowHome();
+        };
         ToolTip.SetTip(BackButton, "Back");
         // Both view names go to the converter as one pipe-separated parameter string.
-        BackButton.Bind(IsVisibleProperty, ViewIs("Locations.Level", "Country|City"));
+        BackButton.Bind(IsVisibleProperty, new MultiBinding
+        {
+            Converter = BoolConverters.Or,
+            Bindings =
+            {
+                ViewIs("Locations.Level", "Country|City"),
+                new Binding("Width") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }, Converter = Narrow.Instance },
+            },
+        });
         navigation.Children.Add(BackButton);
 
         header.Children.Add(navigation);
