@@ -135,7 +135,6 @@ public static class SingleInstance
             // but not yet written the link, and the next Changed event takes it.
             if (link.Length == 0) return;
             File.Delete(handoff);
-            if (string.IsNullOrEmpty(link)) return;
             if (Platform.AppPaths.InSnap)
             {
                 // Inside the snap, a link counts only if it was written within the last minute and
