@@ -240,6 +240,7 @@ public class ConnectionJobTests
         Assert.Equal("Germany · Frankfurt", home.EntryPlace);
         Assert.Equal("Japan · Tokyo", home.ExitPlace);
         Assert.EndsWith("Traffic enters in Germany and leaves from Japan.", home.MultihopNote);
+        Assert.False(Country(places, "Germany").IsDisabled);
 
         await home.RemoveHopCommand.ExecuteAsync(null);
         Assert.False(home.IsMultihop);
@@ -292,11 +293,12 @@ public class ConnectionJobTests
         await using var services = stubs.Services();
         var shell = await StartAsync(services);
         var (connection, settings) = (shell.Connection, shell.Settings);
-        shell.SettingsStore.Update(d => d with { Protocols = [Protocol.WIREGUARD, Protocol.XRAY] });
+        shell.SettingsStore.Update(d => d with { Protocols = [Protocol.WIREGUARD] });
         await shell.ConnectAsync(Place("Germany · Berlin", "de", "DE", "de-ber"));
         Assert.Equal(Protocol.WIREGUARD, connection.Entry!.Protocol);
 
-        // Ask first: the reconnect, once confirmed, goes out with the narrowed protocols.
+        // Ask first: the reconnect, once confirmed, goes out over an obfuscated protocol, though
+        // none of the chosen ones is.
         settings.AdvancedObfuscation = true;
         await shell.ConfirmPrimaryCommand.ExecuteAsync(null);
         Assert.Equal(Protocol.XRAY, connection.Entry!.Protocol);

@@ -18,9 +18,10 @@ public sealed partial class SettingsService(JsonFile<SettingsData> file) : Obser
     [ObservableProperty] private SettingsData _data = new();
 
     /// <summary>The protocols a connection may use: the chosen ones, narrowed to the obfuscated
-    /// ones while Advanced Obfuscation is on.</summary>
+    /// ones while Advanced Obfuscation is on, or every obfuscated one when none was chosen.</summary>
     public IReadOnlyList<Protocol> ConnectProtocols =>
-        Data.AdvancedObfuscation ? Data.Protocols.Where(Obfuscated.Contains).ToList() : Data.Protocols;
+        !Data.AdvancedObfuscation ? Data.Protocols
+        : Data.Protocols.Where(Obfuscated.Contains).ToList() is { Count: > 0 } narrowed ? narrowed : Obfuscated;
 
     /// <summary>Edits attempted before load finished, replayed over what was read.</summary>
     private readonly List<Func<SettingsData, SettingsData>> _beforeLoad = [];

@@ -265,9 +265,14 @@ public sealed partial class LocationsViewModel : ObservableObject
 
     /// <summary>
     /// The picking-exit flag changes Title, FastestTitle, FastestSubtitle and EntryCountry
-    /// together, so everything is refreshed.
+    /// together, so everything is refreshed. Leaving the pick rebuilds the country rows, so the
+    /// entry country is no longer marked.
     /// </summary>
-    partial void OnIsPickingExitChanged(bool value) => OnPropertyChanged(string.Empty);
+    partial void OnIsPickingExitChanged(bool value)
+    {
+        OnPropertyChanged(string.Empty);
+        if (!value && _locations.CachedCountries is { } loaded) CopyCountries(loaded);
+    }
 
     partial void OnSearchTextChanged(string value) => UpdateSearch();
 
