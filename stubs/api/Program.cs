@@ -379,7 +379,6 @@ app.MapGet("/dortevo/release.json", (HttpContext c) => releaseVersion is null ||
     {
         version = releaseVersion,
         url = $"{c.Request.Scheme}://{c.Request.Host}/dortevo/{Path.GetFileName(releaseArchive)}",
-        sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(releaseArchive))),
     }, wire));
 
 app.MapGet("/dortevo/{file}", (string file) => releaseArchive is not null && file == Path.GetFileName(releaseArchive)

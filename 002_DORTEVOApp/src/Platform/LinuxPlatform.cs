@@ -19,8 +19,16 @@ public sealed class LinuxPlatform : IPlatform
 
     public string DeviceName => Environment.MachineName;
 
-    public string AppVersion =>
+    public string AppVersion => RunningVersion;
+
+    /// <summary>The running program's version, which the update check also compares.</summary>
+    internal static string RunningVersion =>
         Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    /// <summary>$XDG_DATA_HOME, or ~/.local/share.</summary>
+    internal static string DataHome =>
+        Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } xdg ? xdg
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
 
     /// <summary>$XDG_DATA_HOME/dortevo, or the snap's user data inside a snap.</summary>
     public string DataDirectory
@@ -28,11 +36,7 @@ public sealed class LinuxPlatform : IPlatform
         get
         {
             var snapData = AppPaths.InSnap ? Environment.GetEnvironmentVariable("SNAP_USER_DATA") : null;
-            var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            var path = !string.IsNullOrEmpty(snapData) ? snapData
-                : Path.Combine(string.IsNullOrEmpty(xdg)
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share")
-                    : xdg, "dortevo");
+            var path = !string.IsNullOrEmpty(snapData) ? snapData : Path.Combine(DataHome, "dortevo");
             Directory.CreateDirectory(path);
             return path;
         }

@@ -13,10 +13,7 @@ public static class UrlSchemeRegistrar
         if (AppPaths.InSnap) return;
         try
         {
-            var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            var dir = Path.Combine(string.IsNullOrEmpty(data)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share")
-                : data, "applications");
+            var dir = Path.Combine(LinuxPlatform.DataHome, "applications");
             Directory.CreateDirectory(dir);
             // Quoted only when the path needs it: xdg-open without a desktop session takes the
             // first word of Exec literally, quotes and all.

@@ -1,7 +1,7 @@
 namespace DORTEVO.App.Services;
 
-/// <summary>A newer release: its version, the archive it ships in and the archive's SHA-256.</summary>
-public sealed record UpdateInfo(string Version, string Url, string Sha256);
+/// <summary>A newer release: its version and the archive it ships in.</summary>
+public sealed record UpdateInfo(string Version, string Url);
 
 /// <summary>What the update dialog answers.</summary>
 public enum UpdateChoice { Install, Later, SkipVersion }

@@ -28,23 +28,9 @@ public sealed class UpdatePrompt
 
     private async Task TryShowAsync(UpdateInfo info)
     {
-        // Only one prompt shows at a time. Offers that arrive while one is open, or before Owner
-        // is set, are dropped.
-        if (_showing || Owner is null) return;
-        // A window hidden in the tray can't own a dialog, so the offer waits until it shows.
-        if (!Owner.IsVisible)
-        {
-            var hidden = Owner;
-            EventHandler<Avalonia.AvaloniaPropertyChangedEventArgs>? shown = null;
-            shown = (_, e) =>
-            {
-                if (e.Property != Avalonia.Visual.IsVisibleProperty || !hidden.IsVisible) return;
-                hidden.PropertyChanged -= shown;
-                Dispatcher.UIThread.Post(() => _ = TryShowAsync(info));
-            };
-            hidden.PropertyChanged += shown;
-            return;
-        }
+        // Only one prompt shows at a time. Offers that arrive while one is open, before Owner
+        // is set, or while the window is hidden, are dropped.
+        if (_showing || Owner is not { IsVisible: true }) return;
         _showing = true;
         try { await ShowAsync(info); }
         finally { _showing = false; }

@@ -1,8 +1,6 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net.Http.Json;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text.Json;
 using DORTEVO.App.Platform;
 using Microsoft.Extensions.Logging;
@@ -42,7 +40,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
     /// <summary>Whether <paramref name="version"/> is newer than <paramref name="current"/> and
     /// not the skipped one.</summary>
-    public static bool IsOffered(string version, string current, string? skipped) =>
+    private static bool IsOffered(string version, string current, string? skipped) =>
         version != skipped && Version.TryParse(version, out var offered)
         && Version.TryParse(current, out var running) && offered > running;
 
@@ -53,8 +51,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
             var info = await http.GetFromJsonAsync<UpdateInfo>(FeedUrl, JsonSerializerOptions.Web);
             var skipped = File.Exists(SkipFile) ? File.ReadAllText(SkipFile).Trim() : null;
-            var current = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
-            if (info is not null && IsOffered(info.Version, current, skipped))
+            if (info is not null && IsOffered(info.Version, LinuxPlatform.RunningVersion, skipped))
             {
                 _log.LogInformation("update: {Version} is available", info.Version);
                 UpdateAvailable?.Invoke(this, info);
@@ -72,12 +69,6 @@ public sealed class UpdateService : IUpdateService, IDisposable
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
             var archive = await http.GetByteArrayAsync(info.Url);
-            var sum = Convert.ToHexString(SHA256.HashData(archive));
-            if (!string.Equals(sum, info.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                _log.LogWarning("update: {Version} checksum mismatch", info.Version);
-                return false;
-            }
             using var gzip = new GZipStream(new MemoryStream(archive), CompressionMode.Decompress);
             await TarFile.ExtractToDirectoryAsync(gzip, AppContext.BaseDirectory, overwriteFiles: true);
             _log.LogInformation("update: {Version} installed", info.Version);

@@ -68,7 +68,7 @@ public sealed class Flag : FuncValueConverter<string?, Bitmap?>
 }
 
 /// <summary>
-/// True when all the multi-binding's values are equal, e.g. a DNS option's Id and the chosen provider.
+/// True when all the multi-binding's values are equal, e.g. a DNS option's Provider and the chosen one.
 /// </summary>
 public sealed class SameValue : IMultiValueConverter
 {
