@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Reflection;
 using Avalonia.Headless.XUnit;
@@ -45,14 +44,6 @@ public class ConnectionJobTests
 
     internal static string DataFile(string name) =>
         Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "dortevo", name);
-
-    /// <summary>Stops the test's tunnel service the way the system stops it (SIGTERM).</summary>
-    internal static void StopService()
-    {
-        var socket = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")!, "dortevo", "dortevo.sock");
-        using var pkill = Process.Start("pkill", ["-TERM", "-f", "--", "--user-socket " + socket]);
-        pkill.WaitForExit();
-    }
 
     [AvaloniaFact]
     public async Task FastestLocationConnects()
@@ -263,7 +254,7 @@ public class ConnectionJobTests
                 if (e.PropertyName == nameof(connection.Phase)) phases.Add(connection.Phase);
             };
             LogSink.Instance.Clear();
-            StopService();
+            StandIns.StopService();
             await Until(() => phases.SequenceEqual([ConnectionPhase.Reconnecting, ConnectionPhase.Connected]));
             Assert.Contains(LogSink.Instance.Lines, l => l.EndsWith("[notify] Connection dropped"));
 

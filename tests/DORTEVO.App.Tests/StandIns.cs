@@ -80,14 +80,20 @@ public sealed class StandIns : IDisposable
         return port;
     }
 
+    /// <summary>Stops the test's tunnel service the way the system stops it (SIGTERM).</summary>
+    public static void StopService()
+    {
+        var socket = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")!, "dortevo", "dortevo.sock");
+        using var pkill = Process.Start("pkill", ["-TERM", "-f", "--", "--user-socket " + socket]);
+        pkill.WaitForExit();
+    }
+
     public void Dispose()
     {
         _api.Kill();
         _api.WaitForExit();
         // The tunnel service outlives the program, as the real one does; this test's copy goes.
-        var socket = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR")!, "dortevo", "dortevo.sock");
-        using var pkill = Process.Start("pkill", ["-TERM", "-f", "--", "--user-socket " + socket]);
-        pkill.WaitForExit();
+        StopService();
         Http.Dispose();
     }
 }

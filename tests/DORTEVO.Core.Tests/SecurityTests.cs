@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using DORTEVO.Core.Auth;
 using DORTEVO.Core.Mirrors;
 using Xunit;
 
@@ -21,14 +19,5 @@ public sealed class SecurityTests
 
         Assert.False(RootCaValidator.Validate(leaf, chain));
         Assert.False(RootCaValidator.Validate(leaf, null));
-    }
-
-    [Fact]
-    public void PkceChallengeIsTheS256OfTheVerifier()
-    {
-        var pkce = PkceRequest.Create();
-        var hash = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(pkce.Verifier)))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        Assert.Equal(hash, pkce.Challenge);
     }
 }

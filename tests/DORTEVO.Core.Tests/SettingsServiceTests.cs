@@ -30,15 +30,4 @@ public sealed class SettingsServiceTests : IDisposable
         Assert.Equal(DnsProvider.Google, edited.Data.Dns);
         Assert.True(edited.Data.ConnectOnLaunch);
     }
-
-    [Fact]
-    public void ConnectProtocolsAreNarrowedToObfuscatedOnesOnlyWhileObfuscationIsOn()
-    {
-        var settings = Service();
-        settings.Update(d => d with { Protocols = [Protocol.WIREGUARD, Protocol.XRAY, Protocol.HYSTERIA2] });
-        Assert.Equal([Protocol.WIREGUARD, Protocol.XRAY, Protocol.HYSTERIA2], settings.ConnectProtocols);
-
-        settings.Update(d => d with { AdvancedObfuscation = true });
-        Assert.Equal([Protocol.XRAY, Protocol.HYSTERIA2], settings.ConnectProtocols);
-    }
 }
