@@ -2,9 +2,10 @@
 // credentials), the .APP API (account devices, subscription, user) and the account service
 // (token exchange, plans), told apart by the final-point header as ApiTransport sends it; the
 // sign-in and billing pages of id.vendor.example; the mirror list; the release feed and archive
-// of downloads.example/dortevo. The catalog comes from catalog.json; devices, accounts, sessions,
-// codes and rented connections live in memory. Billing always answers unpaid: only POST
-// /test/plus, which the program never calls, turns Plus on.
+// of downloads.example/dortevo. The catalog comes from catalog.json; devices, accounts, sessions
+// and sign-ins live in memory, or in the file DORTEVO_STUB_STATE names; one-time codes and rented
+// connections live in memory. Billing always answers unpaid: only POST /test/plus, which the
+// program never calls, turns Plus on.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -67,6 +68,24 @@ var rentals = new Dictionary<string, Rental>();     // by connection id
 // One request at a time, so the state above needs no other locking.
 var gate = new SemaphoreSlim(1);
 
+// DORTEVO_STUB_STATE keeps accounts, devices with their sign-ins, and sessions across runs: read
+// here when the file exists, written after each request that isn't a GET. A device's or a
+// session's account is stored as a copy and found again by its email.
+var stateFile = Env("DORTEVO_STUB_STATE");
+if (stateFile is not null && File.Exists(stateFile))
+{
+    var saved = JsonSerializer.Deserialize<State>(File.ReadAllText(stateFile), wire)!;
+    foreach (var account in saved.Accounts) accounts[account.Email] = account;
+    foreach (var d in saved.Devices)
+    {
+        d.Account = d.Account is { } x ? accounts[x.Email] : null;
+        devices[d.Id] = d;
+    }
+    foreach (var (token, account) in saved.Sessions) sessions[token] = accounts[account.Email];
+}
+void Save() => File.WriteAllText(stateFile!,
+    JsonSerializer.Serialize(new State([.. accounts.Values], [.. devices.Values], [.. sessions]), wire));
+
 IResult Ok(object? data) => Results.Json(new Dictionary<string, object?> { ["data"] = data }, wire);
 IResult Fail(int status, string code, string reason) =>
     Results.Json(new { error = code, reason }, wire, statusCode: status);
@@ -125,7 +144,11 @@ app.Use(async (c, next) =>
         return;
     }
     await gate.WaitAsync();
-    try { await next(c); }
+    try
+    {
+        await next(c);
+        if (stateFile is not null && !HttpMethods.IsGet(c.Request.Method)) Save();
+    }
     finally { gate.Release(); }
 });
 app.UseRouting();
@@ -421,18 +444,20 @@ sealed class Dev(string id, string token, string platform)
     public string Name { get; set; } = platform;
     public bool Plus { get; set; }
     public Account? Account { get; set; }
-    public DateTimeOffset Created { get; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset Created { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset Seen { get; set; } = DateTimeOffset.UtcNow;
 }
 
 sealed class Account(string email)
 {
-    public string Id { get; } = Guid.NewGuid().ToString();
+    public string Id { get; init; } = Guid.NewGuid().ToString();
     public string Email { get; } = email;
-    public string SupportCode { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
+    public string SupportCode { get; init; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
     public bool Plus { get; set; }
 }
 
+// What DORTEVO_STUB_STATE's file holds; sessions are pairs, since the options rewrite dictionary keys.
+sealed record State(List<Account> Accounts, List<Dev> Devices, List<KeyValuePair<string, Account>> Sessions);
 sealed record Grant(string ClientId, string RedirectUri, string Challenge, string Email, DateTimeOffset Expires);
 sealed record Rental(string Id, string DeviceId, string ServerId) { public bool Confirmed { get; set; } }
 sealed record RegisterBody(string? AppToken, string? Platform);
