@@ -259,7 +259,6 @@ sdk.MapPost("/connection/{id}", (string id, HttpContext c) =>
 {
     if (!rentals.TryGetValue(id, out var rental) || rental.DeviceId != Me(c).Id)
         return Fail(404, "notFound", $"no connection {id}");
-    rental.Confirmed = true;
     log.LogInformation("confirmed {Connection}", id);
     var s = catalog.Servers.First(x => x.Id == rental.ServerId);
     var country = CountryOf(s.CountryId);
@@ -458,7 +457,7 @@ sealed class Account(string email)
 // What DORTEVO_STUB_STATE's file holds; sessions are pairs, since the options rewrite dictionary keys.
 sealed record State(List<Account> Accounts, List<Dev> Devices, List<KeyValuePair<string, Account>> Sessions);
 sealed record Grant(string ClientId, string RedirectUri, string Challenge, string Email, DateTimeOffset Expires);
-sealed record Rental(string Id, string DeviceId, string ServerId) { public bool Confirmed { get; set; } }
+sealed record Rental(string Id, string DeviceId, string ServerId);
 sealed record RegisterBody(string? AppToken, string? Platform);
 sealed record NameBody(string? Name);
 sealed record DeleteBody(bool Account);

@@ -38,12 +38,6 @@ public sealed class UpdateService : IUpdateService, IDisposable
     /// <summary>Remembers a skipped version, so it isn't offered again.</summary>
     public static void Dismiss(string version) => File.WriteAllText(SkipFile, version);
 
-    /// <summary>Whether <paramref name="version"/> is newer than <paramref name="current"/> and
-    /// not the skipped one.</summary>
-    private static bool IsOffered(string version, string current, string? skipped) =>
-        version != skipped && Version.TryParse(version, out var offered)
-        && Version.TryParse(current, out var running) && offered > running;
-
     public async Task CheckAsync()
     {
         try
@@ -51,7 +45,9 @@ public sealed class UpdateService : IUpdateService, IDisposable
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
             var info = await http.GetFromJsonAsync<UpdateInfo>(FeedUrl, JsonSerializerOptions.Web);
             var skipped = File.Exists(SkipFile) ? File.ReadAllText(SkipFile).Trim() : null;
-            if (info is not null && IsOffered(info.Version, LinuxPlatform.RunningVersion, skipped))
+            // Only a version newer than this one, and not the skipped one, is offered.
+            if (info is not null && info.Version != skipped && Version.TryParse(info.Version, out var offered)
+                && Version.TryParse(LinuxPlatform.RunningVersion, out var running) && offered > running)
             {
                 _log.LogInformation("update: {Version} is available", info.Version);
                 UpdateAvailable?.Invoke(this, info);
