@@ -40,6 +40,8 @@ var enrolAfter = TimeSpan.FromSeconds(double.Parse(Env("DORTEVO_STUB_ENROL_SECON
 var defaultEmail = Env("DORTEVO_STUB_EMAIL") ?? "person@example.com";
 var mirrors = (Env("DORTEVO_STUB_MIRRORS") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
     .Select(e => new Mirror(MirrorTypes.Regular, e.Trim(), null)).ToList();
+// Servers whose tunnels come up but pass no traffic.
+var silent = (Env("DORTEVO_STUB_SILENT_SERVERS") ?? "").Split(',', StringSplitOptions.TrimEntries).ToHashSet();
 var releaseVersion = Env("DORTEVO_STUB_RELEASE_VERSION");
 var releaseArchive = Env("DORTEVO_STUB_RELEASE_ARCHIVE") is { } a ? Path.GetFullPath(a) : null;
 
@@ -266,8 +268,11 @@ sdk.MapPost("/connection/{id}", (string id, HttpContext c) =>
     return Ok(new IpInfo(s.Address, new IpInformation(city.Name, country.Name, country.Code, s.Latitude, s.Longitude)));
 });
 
+// While a device's newest connection is on a silent server, its lookups go unanswered.
 sdk.MapGet("/ip", (HttpContext c) =>
 {
+    if (rentals.Values.LastOrDefault(r => r.DeviceId == Me(c).Id) is { } newest && silent.Contains(newest.ServerId))
+        return Results.StatusCode(504);
     var remote = c.Connection.RemoteIpAddress;
     var ip = (remote is { IsIPv4MappedToIPv6: true } ? remote.MapToIPv4() : remote)?.ToString() ?? "";
     return Ok(catalog.Addresses.FirstOrDefault(x => x.Ip == ip) ?? new IpInfo(ip, null));

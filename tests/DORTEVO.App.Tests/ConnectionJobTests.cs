@@ -152,6 +152,12 @@ public class ConnectionJobTests
         await places.ConnectRecentCommand.ExecuteAsync(places.Recent.First());
         Assert.Equal(ConnectionPhase.Connected, shell.Connection.Phase);
         Assert.Equal("GB", shell.Home.LocationFlag);
+
+        // A server found by search whose country's cities can't be fetched says so.
+        places.SearchText = "Frankfurt #1";
+        stubs.StopApi();
+        await places.SearchResults.Single(r => r.Title == "Frankfurt #1").Open.ExecuteAsync(null);
+        Assert.StartsWith("DORTEVO couldn’t load this country", places.LoadError);
     }
 
     [AvaloniaFact]

@@ -124,4 +124,28 @@ public class ConnectionRuleTests
         Assert.Equal(ConnectionPhase.Connected, connection.Phase);
         Assert.Equal("de-ber-1", connection.Entry!.ServerId);
     }
+
+    [AvaloniaFact]
+    public async Task ADeadServerOrExitIsLeftForAnotherOfItsLocation()
+    {
+        using var stubs = new StandIns(api: new() { ["DORTEVO_STUB_SILENT_SERVERS"] = "nl-ams-2,us-nyc-2" });
+        await using var services = stubs.Services();
+        var shell = await StartAsync(services);
+        var connection = shell.Connection;
+        stubs.PlusOn(services.GetRequiredService<DeviceService>().Current!.Id);
+        shell.SettingsStore.Update(d => d with { Protocols = [.. Protocols.All] });
+
+        // Amsterdam #2, the least loaded, connects but passes nothing; the retry takes Amsterdam #1.
+        await shell.ConnectAsync(Place("Netherlands", "nl", "NL"));
+        Assert.Equal("nl-ams-2", connection.Entry!.ServerId);
+        await Until(() => connection.Phase == ConnectionPhase.Reconnecting, 90);
+        await Until(() => connection.Phase == ConnectionPhase.Connected, 30);
+        Assert.Equal("nl-ams-1", connection.Entry!.ServerId);
+
+        // So with the exit: New York #2 passes nothing, and Los Angeles #1 takes over.
+        await connection.AddHopAsync(Place("United States", "us", "US"));
+        Assert.Equal("us-nyc-2", connection.Exit?.ServerId);
+        await Until(() => connection.Exit?.ServerId == "us-lax-1", 90);
+        Assert.Null(connection.Error);
+    }
 }

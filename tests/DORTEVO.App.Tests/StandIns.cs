@@ -88,10 +88,16 @@ public sealed class StandIns : IDisposable
         pkill.WaitForExit();
     }
 
-    public void Dispose()
+    /// <summary>Ends the API stand-in, so every request the program makes from here fails.</summary>
+    public void StopApi()
     {
         _api.Kill();
         _api.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        StopApi();
         // The tunnel service outlives the program, as the real one does; this test's copy goes.
         StopService();
         Http.Dispose();

@@ -11,7 +11,8 @@ namespace DORTEVO.Core.Mirrors;
 /// chain check with a check against a pinned root CA public key.
 ///
 /// Two paths accept the connection:
-///   1. Any chain element's SubjectPublicKeyInfo fixed-time-equals the pinned one.
+///   1. A chain element's SubjectPublicKeyInfo fixed-time-equals the pinned one, and the leaf's
+///      chain, built again with that element as its only trusted root, is valid.
 ///   2. Otherwise, the leaf's signature verifies with the pinned root's RSA key
 ///      (PKCS#1 v1.5), which covers peers that send the leaf alone.
 ///
@@ -30,11 +31,12 @@ public static class RootCaValidator
     /// </summary>
     public static bool Validate(X509Certificate2? leaf, X509Chain? chain, ILogger? log = null)
     {
-        // Pin check: any chain element matching our pinned SPKI is enough.
+        // Pin check: a chain element matching our pinned SPKI that the leaf's chain reaches.
         if (chain is not null)
         {
-            // Elements come from the platform's chain build. Any one matching the pinned key
-            // accepts the connection, and the policy-errors argument is not consulted.
+            // Elements come from the platform's chain build, which names an issuer without
+            // proving it signed. An element matching the pinned key accepts the connection only
+            // once the chain is built again with that element as its one trusted root.
             foreach (var element in chain.ChainElements)
             {
                 byte[] spki;
@@ -43,10 +45,16 @@ public static class RootCaValidator
                 try { spki = element.Certificate.PublicKey.ExportSubjectPublicKeyInfo(); }
                 catch { continue; }
                 // Compares the full DER SubjectPublicKeyInfo. A length mismatch returns false.
-                if (CryptographicOperations.FixedTimeEquals(spki, ExpectedRootSpki))
+                if (CryptographicOperations.FixedTimeEquals(spki, ExpectedRootSpki) && leaf is not null)
                 {
-                    log?.LogDebug("RootCaValidator: chain element matched pinned Root CA SPKI");
-                    return true;
+                    using var rooted = new X509Chain();
+                    rooted.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                    rooted.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    rooted.ChainPolicy.CustomTrustStore.Add(element.Certificate);
+                    foreach (var other in chain.ChainElements) rooted.ChainPolicy.ExtraStore.Add(other.Certificate);
+                    var linked = rooted.Build(leaf);
+                    log?.LogDebug("RootCaValidator: chain element matched pinned Root CA SPKI; chain to it valid -> {Ok}", linked);
+                    if (linked) return true;
                 }
             }
         }

@@ -833,6 +833,8 @@ public sealed partial class ConnectionService : ObservableObject
         _log.LogWarning("connection: nothing gets through {Server}, try {Attempt} of {Attempts}",
             Entry?.ServerName, _attempt, ConnectAttempts);
         var ipBefore = PublicIp?.Ip;
+        // The dead server is ruled out, so the retry lands on another where the location has one.
+        if (Entry is { } dead) _unusable.Add(dead.ServerId);
         // _attempt is the count from the connect that built this tunnel, so retries here share the
         // limit of 3 with connect failures.
         var again = _location is { } l && _attempt < ConnectAttempts
@@ -896,13 +898,15 @@ public sealed partial class ConnectionService : ObservableObject
         var generation = _recovery;
         _log.LogWarning("connection: nothing gets through the exit {Server}, try {Attempt} of {Attempts}",
             Exit?.ServerName, _hopAttempt, ConnectAttempts);
+        // The dead exit is ruled out, so the retry lands on another where the location has one.
+        if (Exit is { } dead) _unusableExits.Add(dead.ServerId);
         // A failed removal leaves Exit set, which stops the retries below.
         await RemoveHopAsync();
 
-        // A removal that failed, a tunnel that went down or a change of plan meanwhile ends
-        // the retries.
-        if (Exit == null && _exitLocation is { } location && _hopAttempt < ConnectAttempts &&
-            Phase == ConnectionPhase.Connected && _platform.IsNetworkAvailable)
+        // A removal that failed keeps its own error, and a tunnel that went down or a change of
+        // plan meanwhile is for whoever caused it to report; each ends the retries.
+        if (Exit != null || Phase != ConnectionPhase.Connected || generation != _recovery) return;
+        if (_exitLocation is { } location && _hopAttempt < ConnectAttempts && _platform.IsNetworkAvailable)
         {
             // Called directly, not through AddHopAsync, so _hopAttempt and _unusableExits carry
             // on.

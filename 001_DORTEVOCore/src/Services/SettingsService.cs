@@ -87,13 +87,16 @@ public sealed partial class SettingsService(JsonFile<SettingsData> file) : Obser
     public void RememberLocation(RecentLocation location)
     {
         // Drop any entry for the same target before prepending, so it moves to the front rather
-        // than appearing twice; with five entries, a new target pushes out the oldest.
-        var recent = Data.Recent
-            .Where(r => r.Target != location.Target)
-            .Prepend(location)
-            .Take(5)
-            .ToList();
-        Update(d => d with { Recent = recent });
+        // than appearing twice; with five entries, a new target pushes out the oldest. Worked out
+        // inside the edit, so one replayed after loading starts from the stored list.
+        Update(d => d with
+        {
+            Recent = d.Recent
+                .Where(r => r.Target != location.Target)
+                .Prepend(location)
+                .Take(5)
+                .ToList()
+        });
     }
 
 }

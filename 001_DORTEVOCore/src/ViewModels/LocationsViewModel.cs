@@ -549,7 +549,7 @@ public sealed partial class LocationsViewModel : ObservableObject
             // A country with no cities in the chosen protocols says why.
             if (cities.Count == 0)
             {
-                await ExplainEmptyAsync(country);
+                await ExplainEmptyAsync(country, ct);
                 return;
             }
 
@@ -643,10 +643,12 @@ public sealed partial class LocationsViewModel : ObservableObject
     /// <b><i>why</i></b>: when the country <b>has</b> servers, just not in the
     /// protocols the user filtered to, the message says how many.
     /// </summary>
-    private async Task ExplainEmptyAsync(Country country)
+    private async Task ExplainEmptyAsync(Country country, CancellationToken ct)
     {
         // The count may be null. "is > 0" sends both null and zero to the generic sentence.
         var inAll = await _locations.AllProtocolsCountAsync(country.Id);
+        // A level left meanwhile isn't the one this explains.
+        if (ct.IsCancellationRequested) return;
         FilterEmptyTitle = "No servers in " + country.Name + " use " + ProtocolSentence;
         FilterEmptyMessage = inAll is > 0
             ? country.Name + " has " + Format.Servers(inAll.Value)
@@ -844,31 +846,40 @@ public sealed partial class LocationsViewModel : ObservableObject
     {
         SearchText = "";
 
-        var countries = _locations.CachedCountries
-            ?? await _locations.CountriesAsync();
-        var country = countries.FirstOrDefault(c => c.Id == server.CountryId);
-        // A server whose country isn't in the listing opens nothing.
-        if (country is null) return;
-
-        if (country.IsLocked)
+        try
         {
-            _shell.ShowPlus();
-            return;
-        }
+            var countries = _locations.CachedCountries
+                ?? await _locations.CountriesAsync();
+            var country = countries.FirstOrDefault(c => c.Id == server.CountryId);
+            // A server whose country isn't in the listing opens nothing.
+            if (country is null) return;
 
-        // If the city is missing from the country's listing, open the country instead of a city
-        // with no parent.
-        var cities = await _locations.CitiesAsync(country.Id);
-        var city = cities.FirstOrDefault(c => c.Id == server.CityId);
-        if (city is null)
+            if (country.IsLocked)
+            {
+                _shell.ShowPlus();
+                return;
+            }
+
+            // If the city is missing from the country's listing, open the country instead of a city
+            // with no parent.
+            var cities = await _locations.CitiesAsync(country.Id);
+            var city = cities.FirstOrDefault(c => c.Id == server.CityId);
+            if (city is null)
+            {
+                await LoadCountryAsync(country);
+                return;
+            }
+
+            // LoadCityAsync doesn't set Country, and titles and server labels read it.
+            Country = country;
+            await LoadCityAsync(city);
+        }
+        catch (Exception ex)
         {
-            await LoadCountryAsync(country);
-            return;
+            // The lookups above aren't a level's own load, so their failure is reported here.
+            _log.LogWarning(ex, "locations: opening a server's city failed");
+            LoadError = "DORTEVO couldn’t load this country. Check your connection and try again.";
         }
-
-        // LoadCityAsync doesn't set Country, and titles and server labels read it.
-        Country = country;
-        await LoadCityAsync(city);
     }
 
     private CancellationToken NewLoad()

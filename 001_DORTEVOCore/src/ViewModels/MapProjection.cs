@@ -34,8 +34,8 @@ public static class MapProjection
     // six times that, so the n=1-2 case still leaves the rest of the world around it.
     public static (double Scale, double Dx, double Dy) Fit(IReadOnlyList<(double X, double Y)> points, double viewW, double viewH)
     {
-        // Max makes the sheet cover the view on both axes, so Width*scale and Height*scale never
-        // fall short of it and the edge clamps below always have a valid range.
+        // Max makes the sheet cover the view on both axes, so Width*scale and Height*scale fall
+        // short of it by no more than rounding.
         double world = Max(viewW / Width, viewH / Height);
         if (points.Count == 0) return (world, (viewW - Width * world) / 2, (viewH - Height * world) / 2);
 
@@ -49,9 +49,10 @@ public static class MapProjection
         // Sit the cluster above centre.
         double dy = viewH * 0.42 - cy * scale;
 
-        // Never allow white space past an edge of the sheet
-        dx = Clamp(dx, viewW - Width * scale, 0);
-        dy = Clamp(dy, viewH - Height * scale, 0);
+        // Never allow white space past an edge of the sheet. At a whole-world fit the division
+        // above can round the sheet a hair short of the view, so the lower bound is held at 0.
+        dx = Clamp(dx, Min(viewW - Width * scale, 0), 0);
+        dy = Clamp(dy, Min(viewH - Height * scale, 0), 0);
         return (scale, dx, dy);
     }
 }

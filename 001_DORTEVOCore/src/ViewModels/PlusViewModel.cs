@@ -156,10 +156,10 @@ namespace DORTEVO.Core.ViewModels
             var prices = _plus.Prices;
 
             // The value card is whichever plan is cheapest when you divide it
-            // down to a month. Ties go to the longer term — same unit price,
-            // fewer renewals.
+            // down to a month, unrounded. Ties go to the longer term — same unit
+            // price, fewer renewals.
             var best = prices
-                .OrderBy(p => Math.Round(p.Amount / p.Months))
+                .OrderBy(p => p.Amount / p.Months)
                 .ThenByDescending(p => p.Months)
                 .FirstOrDefault();
 

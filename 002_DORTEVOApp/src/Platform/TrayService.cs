@@ -95,8 +95,12 @@ public sealed class TrayService : IDisposable
 
     // StatusNotifier goes over D-Bus, which takes raw ARGB32 rather than a file path, so it's
     // rendered at 32 and 64 from the same resources.
-    private static SnapTray.Pixmap[] Pixmaps(string key) =>
-        [SnapTray.ToPixmap(RenderBitmap(key, 64)), SnapTray.ToPixmap(RenderBitmap(key, 32))];
+    private static SnapTray.Pixmap[] Pixmaps(string key)
+    {
+        // The pixmaps are copies, so the bitmaps go once they are read.
+        using RenderTargetBitmap large = RenderBitmap(key, 64), small = RenderBitmap(key, 32);
+        return [SnapTray.ToPixmap(large), SnapTray.ToPixmap(small)];
+    }
 
     private static RenderTargetBitmap RenderBitmap(string key, int size)
     {

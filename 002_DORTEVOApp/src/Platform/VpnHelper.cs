@@ -166,8 +166,10 @@ public sealed class VpnHelper : IVpnHelper, IAsyncDisposable
         await _lock.WaitAsync(ct);
         try
         {
-            await _writer!.WriteLineAsync(line);
-            await _writer.FlushAsync(ct);
+            // The read loop closes a connection that ends, which may have happened since it was made.
+            var writer = _writer ?? throw new IOException("dortevo-svc closed the connection");
+            await writer.WriteLineAsync(line);
+            await writer.FlushAsync(ct);
         }
         finally { _lock.Release(); }
 

@@ -77,6 +77,7 @@ public static class SingleInstance
     }
 
     private static FileSystemWatcher? _watcher;
+    private static FileSystemWatcher? _handoffWatcher;
     private static System.Threading.CancellationTokenSource? _watchCts;
 
     private static readonly TimeSpan HandoffMaxAge = TimeSpan.FromMinutes(1);
@@ -104,7 +105,7 @@ public static class SingleInstance
         // the sentinel fires.
         if (Platform.AppPaths.InSnap) return;
 
-        var handoffWatcher = new FileSystemWatcher(Platform.AppPaths.ConfigDir)
+        var handoffWatcher = _handoffWatcher = new FileSystemWatcher(Platform.AppPaths.ConfigDir)
         {
             Filter = Path.GetFileName(HandoffPath),
             NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.CreationTime,
@@ -165,6 +166,7 @@ public static class SingleInstance
     {
         try { _watchCts?.Cancel(); } catch { }
         try { _watcher?.Dispose(); } catch { }
+        try { _handoffWatcher?.Dispose(); } catch { }
         // Only the copy that held the lock deletes the shared files, so a second copy exiting
         // leaves them alone.
         if (_lock is null) return;
