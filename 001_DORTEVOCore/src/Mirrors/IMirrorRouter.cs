@@ -8,9 +8,9 @@ namespace DORTEVO.Core.Mirrors
     /// </summary>
     public interface IMirrorRouter
     {
-        IReadOnlyList<System.Net.IPAddress> ActiveAddresses();
-        System.Net.Http.HttpClient CreateFreshClient();
-        System.Net.Http.HttpClient GetActiveClient();
+        IReadOnlyList<IPAddress> ActiveAddresses();
+        HttpClient CreateFreshClient();
+        HttpClient GetActiveClient();
         void ResetConnections();
         Task ReevaluateAsync(CancellationToken ct = default);
         void SetMirrors(IReadOnlyList<Mirror> mirrors);

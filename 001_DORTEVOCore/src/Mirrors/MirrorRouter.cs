@@ -133,13 +133,13 @@ public sealed class MirrorRouter : IMirrorRouter, IDisposable
             ct.ThrowIfCancellationRequested();
             switch (mirror.Type)
             {
-                case "REGULAR":
+                case MirrorTypes.Regular:
                 {
                     var ep = new ActiveEndpoint { Mirror = mirror };
                     if (await IsHealthyAsync(ep, ct).ConfigureAwait(false)) { SwitchTo(ep); return; }
                     break;
                 }
-                case "SNI_SPOOF":
+                case MirrorTypes.SniSpoof:
                 {
                     var opts = mirror.AvailableSniOptions;
                     // An SNI_SPOOF mirror without options is skipped, not probed.
@@ -355,12 +355,11 @@ public sealed class MirrorRouter : IMirrorRouter, IDisposable
 
         // The 60 s whole-request timeout applies to normal calls. Probes cancel earlier through
         // their own token.
-        var http = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             BaseAddress = new Uri(endpoint.BaseUrl),
             Timeout = TimeSpan.FromSeconds(60),
         };
-        return http;
     }
 
     /// <summary>
