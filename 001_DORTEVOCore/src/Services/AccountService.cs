@@ -150,7 +150,7 @@ public sealed partial class AccountService(AccountApi account, AppApi app, Devic
         try
         {
             var issued = await account.TokenAsync(code, pending.Verifier,
-                redirectUri: "dortevo://auth", deviceName: platform.DeviceName);
+                redirectUri: MelsabexWeb.RedirectUri, deviceName: platform.DeviceName);
             var user = await app.SignInAsync(device.Id, issued.Token);
 
             // The session and file are set before User, so handlers of User's change find the

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DORTEVO.Core.Auth;
 using DORTEVO.Core.Models;
 using DORTEVO.Core.Services;
 using DORTEVO.Core.Platform;
@@ -77,7 +78,7 @@ public sealed partial class AccountViewModel : ObservableObject
         // This uses the same test as ManageText, so the label matches the link. A null or empty
         // URL falls back to the web billing page.
         _platform.OpenUrl(store is { ManagementUrl.Length: > 0 } ? store.ManagementUrl
-            : "https://id.vendor.example/billing");
+            : MelsabexWeb.Billing);
     }
 
     /// <summary>
