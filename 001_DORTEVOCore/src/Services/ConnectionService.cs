@@ -1051,7 +1051,7 @@ public sealed partial class ConnectionService : ObservableObject
             // The bypass request gets 5 seconds before recovery carries on without it.
             using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             await _helper.BypassAsync(
-                [.. ips.Select(a => a.ToString()!)], limit.Token);
+                [.. ips.Select(a => a.ToString())], limit.Token);
             // Set only when the helper accepted the bypass; RecoverAsync clears it whatever
             // happened.
             _devices.ApiUsesKnownAddresses = true;

@@ -696,11 +696,10 @@ public sealed partial class LocationsViewModel : ObservableObject
         if (query.Length > 0)
         {
             // Countries match by name, locked ones included and badged as Plus.
-            foreach (var item in (FreeCountries.Concat(LockedCountries))
+            foreach (var country in FreeCountries.Concat(LockedCountries)
                 .Where(c => c.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase))
                 .Take(8))
             {
-                var country = item;
                 SearchResults.Add(new SearchResult(
                     country.Name,
                     country.IsLocked ? "DORTEVO Plus" : country.Subtitle,
