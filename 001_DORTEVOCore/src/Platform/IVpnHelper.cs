@@ -19,7 +19,7 @@ public sealed record TunnelStatus(
     string? NeedsPermission = null,
     string? NeedsSetup = null);
 
-/// <summary>The privileged tunnel component (optional component #3/#4).</summary>
+/// <summary>The privileged tunnel component.</summary>
 public interface IVpnHelper : IAsyncDisposable
 {
     /// <summary>

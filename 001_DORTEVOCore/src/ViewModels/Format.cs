@@ -84,8 +84,8 @@ namespace DORTEVO.Core.ViewModels
         }
 
         // A selection of protocols spelled out, the same way a customer would
-        // say it: "OpenVPN" / "OpenVPN or WireGuard" / "OpenVPN, WireGuard or
-        // WireGuard TCP".
+        // say it: "WireGuard" / "WireGuard or V2Ray" / "WireGuard, V2Ray or
+        // XRay".
         public static string ProtocolList(IEnumerable<Protocol> protocols)
         {
             var names = protocols.Select(p => Protocols.DisplayName(p)).ToList();

@@ -318,7 +318,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     public void ClosePlus()
     {
-        // Closing while a checkout is sent or processing dismisses it.
+        // Closing while a checkout waits for the browser or is being confirmed dismisses it.
         if (_plus.Checkout is CheckoutState.WaitingForBrowser or CheckoutState.Confirming)
         {
             _plus.Dismiss();
