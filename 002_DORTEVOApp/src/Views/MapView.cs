@@ -77,7 +77,7 @@ public sealed class MapView : Control
         // is in map units.
         using (dc.PushTransform(Matrix.CreateScale(scale, scale) *
                                 Matrix.CreateTranslation(ox, oy)))
-        using (dc.PushClip(new Rect(0, 0, 2136, 1408)))
+        using (dc.PushClip(new Rect(0, 0, MapProjection.Width, MapProjection.Height)))
         {
             var landPen = new Pen(land, 1.0, lineJoin: PenLineJoin.Round);
             foreach (var path in Land.Value)
