@@ -319,7 +319,7 @@ public partial class App : Avalonia.Application
         try
         {
             using var process = System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo("xdg-open", "dortevo://restart") { UseShellExecute = false });
+                new System.Diagnostics.ProcessStartInfo("xdg-open", SnapRefresh.RestartLink) { UseShellExecute = false });
             // Counts as started if xdg-open is still running after 5 seconds or exited with code
             // 0.
             return process is not null && (!process.WaitForExit(5000) || process.ExitCode == 0);
