@@ -378,10 +378,10 @@ public class DesktopJobTests
     }
 
     [AvaloniaFact]
-    public void ShortcutsOpenSearchAndPreferencesEscClosesAndANarrowWindowStacks()
+    public async Task ShortcutsOpenSearchAndPreferencesEscClosesAndANarrowWindowStacks()
     {
         CleanUser.Use();
-        var services = App.ConfigureServices();
+        await using var services = App.ConfigureServices();
         var shell = services.GetRequiredService<ShellViewModel>();
         var window = new MainWindow(shell, services.GetRequiredService<SettingsService>(), () => { });
         window.Show();

@@ -44,9 +44,10 @@ public static class CleanUser
     }
 }
 
-public class ViewTests
+public class ViewTests : IAsyncLifetime
 {
     private readonly BindingErrors _errors = new();
+    private readonly ServiceProvider _services;
     private readonly ShellViewModel _shell;
     private readonly MainWindow _window;
 
@@ -54,11 +55,20 @@ public class ViewTests
     {
         CleanUser.Use();
         Logger.Sink = _errors;
-        var services = App.ConfigureServices();
-        _shell = services.GetRequiredService<ShellViewModel>();
-        _window = new MainWindow(_shell, services.GetRequiredService<SettingsService>(), () => { });
+        _services = App.ConfigureServices();
+        _shell = _services.GetRequiredService<ShellViewModel>();
+        _window = new MainWindow(_shell, _services.GetRequiredService<SettingsService>(), () => { });
         _window.Show();
         Settle();
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>Ends the program's services, as quitting does, and this test's log sink.</summary>
+    public async Task DisposeAsync()
+    {
+        Logger.Sink = null;
+        await _services.DisposeAsync();
     }
 
     private void Settle()

@@ -136,7 +136,7 @@ public sealed partial class ProtocolOption : ObservableObject
 /// <summary>
 /// The home screen: connection state, the chosen location and the hops.
 /// </summary>
-public sealed partial class HomeViewModel : ObservableObject
+public sealed partial class HomeViewModel : ObservableObject, IDisposable
 {
     private readonly ShellViewModel _shell;
     private readonly ConnectionService _connection;
@@ -173,6 +173,9 @@ public sealed partial class HomeViewModel : ObservableObject
 
         Refresh();
     }
+
+    /// <summary>Stops the tick, which otherwise outlives the program's services.</summary>
+    public void Dispose() => _tick.Dispose();
 
     public ConnectionService Connection => _connection;
     public string Error => _connection.Error;

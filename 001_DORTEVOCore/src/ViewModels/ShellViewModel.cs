@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 
 namespace DORTEVO.Core.ViewModels;
 
-public sealed partial class ShellViewModel : ObservableObject
+public sealed partial class ShellViewModel : ObservableObject, IDisposable
 {
     private readonly ConnectionService _connection;
     private readonly LocationService _locations;
@@ -73,6 +73,9 @@ public sealed partial class ShellViewModel : ObservableObject
     public ConnectionService Connection => _connection;
     public SettingsService SettingsStore => _settings;
     public bool IsPlus => _plus.IsPlus;
+
+    /// <summary>The services are disposed when the program quits, and Home's tick with them.</summary>
+    public void Dispose() => Home.Dispose();
 
     [ObservableProperty]
     private Page _page;
