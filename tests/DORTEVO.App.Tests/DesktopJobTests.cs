@@ -159,6 +159,9 @@ public class DesktopJobTests
         RunOut("kill", "-STOP", pid.ToString());
         try
         {
+            // kill returns before every thread of the service has stopped, and one still running
+            // could answer the disconnect; Quit comes once all of them have.
+            await Until(() => Stopped(pid));
             var clock = Stopwatch.StartNew();
             app.Window.Quit();
             await Until(() => app.Exited, 10);
@@ -167,6 +170,20 @@ public class DesktopJobTests
         finally
         {
             RunOut("kill", "-CONT", pid.ToString());
+        }
+    }
+
+    /// <summary>Whether every thread of the process is stopped (state T in its stat).</summary>
+    private static bool Stopped(int pid)
+    {
+        try
+        {
+            return Directory.GetDirectories($"/proc/{pid}/task")
+                .All(task => File.ReadAllText(Path.Combine(task, "stat")).Split(')')[^1].TrimStart()[0] == 'T');
+        }
+        catch (IOException)
+        {
+            return false; // a thread ended while it was read
         }
     }
 
